@@ -25,7 +25,7 @@ using System.IO.Compression;
 using System.IO.Ports;
 namespace AldaVex {
  public sealed class Controller:IDisposable {
-  public string Host="192.168.4.1",OriginalProfile="";
+  public string Host="",Ap="192.168.4.1",OriginalProfile="";
   public string PreferredMac="";
   readonly Dictionary<string,string> candidates=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
   public volatile bool Connected,Updating,Foreground=true;
@@ -41,7 +41,8 @@ namespace AldaVex {
   int beatBusy;System.Threading.Timer beat;
   public Controller(){
     Directory.CreateDirectory(data);
-    try{store=Json.Parse(File.ReadAllText(Path.Combine(data,"conexion.json")));PreferredMac=Json.V(store,"lastMac");OriginalProfile=Json.V(store,"homeProfile");Host=Json.V(store,"host");if(Host.Length==0)Host="192.168.4.1";}catch{}
+    try{store=Json.Parse(File.ReadAllText(Path.Combine(data,"conexion.json")));PreferredMac=Json.V(store,"lastMac");OriginalProfile=Json.V(store,"homeProfile");Host=Json.V(store,"host");if(Json.V(store,"apHost").Length>0)Ap=Json.V(store,"apHost");}catch{}
+    if(Host.Length==0)Host=Ap;
     beat=new System.Threading.Timer(Beat,null,200,300);
   }
   void Save(){store["host"]=Host;File.WriteAllText(Path.Combine(data,"conexion.json"),Json.Text(store),new UTF8Encoding(false));}
@@ -192,7 +193,7 @@ namespace AldaVex {
     return ConnectedResult("red",false);
   }
   public object Auto(){
-    if(Probe(Host,PreferredMac))return ConnectedResult(Host=="192.168.4.1"?"directa":"red");
+    if(Probe(Host,PreferredMac))return ConnectedResult(Host==Ap?"directa":"red");
     var found=DiscoverDevices(1000);
     var same=found.FirstOrDefault(d=>Json.V(d,"mac").Equals(PreferredMac,StringComparison.OrdinalIgnoreCase));
     if(same!=null&&Probe(Json.V(same,"host"),PreferredMac))return ConnectedResult("red");
@@ -231,7 +232,7 @@ namespace AldaVex {
         PrepareUpdates();return new{connected=false,needsNetwork=true,ssid=profile.Ssid};
       }finally{keepUsb=false;CloseUsb();}
     }
-    if(Probe(Host,PreferredMac))return ConnectedResult(Host=="192.168.4.1"?"directa":"red");
+    if(Probe(Host,PreferredMac))return ConnectedResult(Host==Ap?"directa":"red");
     var found=DiscoverDevices(1600);
     var same=found.FirstOrDefault(d=>Json.V(d,"mac").Equals(PreferredMac,StringComparison.OrdinalIgnoreCase));
     if(same!=null&&Probe(Json.V(same,"host"),PreferredMac))return ConnectedResult("red");
@@ -250,9 +251,9 @@ namespace AldaVex {
   object DirectTo(string expected){
     var current=WifiProfiles.Current(false);
     if(current.Ssid!="ZALSARO-X4"){OriginalProfile=current.Name;store["homeProfile"]=current.Name;store["homeSsid"]=current.Ssid;Save();}
-    if(Probe("192.168.4.1",expected))return new{connected=true};
+    if(Probe(Ap,expected))return new{connected=true};
     WifiProfiles.Direct();
-    for(int i=0;i<24;i++){Thread.Sleep(400);if(Probe("192.168.4.1",expected))return new{connected=true};}
+    for(int i=0;i<24;i++){Thread.Sleep(400);if(Probe(Ap,expected))return new{connected=true};}
     throw new IOException("No aparece ZALSARO-X4. Enciende la placa y vuelve a conectar.");
   }
   public object Lan(bool wait){
@@ -261,7 +262,7 @@ namespace AldaVex {
       try{if(FindUsb()){try{var nc=Usb("GET","/api/network","",1700).Dict();string ip=Json.V(nc,"ip");if(Json.B(nc,"connected")&&ip.Length>0&&Probe(ip))return new{connected=true};}finally{CloseUsb();}}}catch{}
       string found=Discover(wait?500:1100);
       if(found.Length>0&&Probe(found))return new{connected=true};
-      if(Host!="192.168.4.1"&&Probe(Host))return new{connected=true};
+      if(Host!=Ap&&Probe(Host))return new{connected=true};
       if(wait)Thread.Sleep(400);
     }
     throw new IOException("El X4 aún no está en esta red. Configura la red de la placa una vez.");
@@ -271,7 +272,7 @@ namespace AldaVex {
     lock(networkGate){
       EnsureNetworkConfig(true);var until=DateTime.UtcNow.AddSeconds(20);
       while(DateTime.UtcNow<until){
-        try{var r=Config("GET","/api/networks","");if(r.code!=200)throw new InvalidDataException(Json.V(r.Dict(),"error"));if(!Json.B(r.Dict(),"scanning")){r.Dict()["mac"]=configurationMac;return r.data;}}
+        try{var r=Config("GET","/api/networks","");if(r.code!=200)throw new InvalidDataException(Json.V(r.Dict(),"error"));if(!Json.B(r.Dict(),"scanning")){r.Dict()["mac"]=configurationMac;return r.Dict();}}
         catch(InvalidDataException){throw;}catch(IOException){if(DateTime.UtcNow>=until)throw;}
         Thread.Sleep(500);
       }
