@@ -95,7 +95,7 @@ namespace AldaVex {
       usb.Write("@"+key+"|"+method+"|"+path+"|"+Encoding.UTF8.GetByteCount(body)+"|"+body+"\n");
       DateTime until=DateTime.UtcNow.AddMilliseconds(timeout);var buf=new StringBuilder();
       while(DateTime.UtcNow<until){
-        string ch=usb.ReadExisting();if(ch.Length==0){Thread.Sleep(10);continue;}
+        string ch=usb.BytesToRead>0?usb.ReadExisting():"";if(ch.Length==0){Thread.Sleep(10);continue;}
         buf.Append(ch);if(buf.Length>65536)throw new IOException("Respuesta USB demasiado larga.");
         string all=buf.ToString();int nl;
         while((nl=all.IndexOf('\n'))>=0){
@@ -272,7 +272,7 @@ namespace AldaVex {
     lock(networkGate){
       EnsureNetworkConfig(true);var until=DateTime.UtcNow.AddSeconds(20);
       while(DateTime.UtcNow<until){
-        try{var r=Config("GET","/api/networks","");if(r.code!=200)throw new InvalidDataException(Json.V(r.Dict(),"error"));if(!Json.B(r.Dict(),"scanning")){r.Dict()["mac"]=configurationMac;return r.Dict();}}
+        try{var r=Config("GET","/api/networks","");if(r.code!=200)throw new InvalidDataException(Json.V(r.Dict(),"error"));if(!Json.B(r.Dict(),"scanning")){r.Dict()["mac"]=configurationMac;return r.data;}}
         catch(InvalidDataException){throw;}catch(IOException){if(DateTime.UtcNow>=until)throw;}
         Thread.Sleep(500);
       }

@@ -53,12 +53,12 @@ public static class Json {
  }
 }
 /// <summary>
-/// A board's answer: HTTP status code and body text. Dict parses the body once and keeps it, so
-/// changes made to it are seen by later calls.
+/// A board's answer: its HTTP status code and its body, parsed when it is JSON (else the text).
+/// Dict gives that same parsed object, so changes made through it show in data.
 /// </summary>
 public sealed class ApiReply {
- public readonly int code;public readonly string data;Dictionary<string,object> dict;
- public ApiReply(int code,string data){this.code=code;this.data=data??"";}
- public Dictionary<string,object> Dict(){if(dict==null){try{dict=Json.Parse(data);}catch{dict=new Dictionary<string,object>();}}return dict;}
+ public readonly int code;public readonly object data;
+ public ApiReply(int code,string body){this.code=code;try{data=Json.Parse(body);}catch(InvalidDataException){data=body;}}
+ public Dictionary<string,object> Dict(){return data as Dictionary<string,object>??new Dictionary<string,object>();}
 }
 }

@@ -11,8 +11,8 @@ Run bodies (form-encoded): mode (0-4), rpm, mask (bit per channel), count (pulse
 steps ("rpm,seconds;..."), token. A run whose heartbeats stop for 2 s stops by itself.
 Prints "ready" once it listens.
 """
-import argparse, base64, hashlib, json, os, pty, random, socket, threading, time, tty
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+import argparse, base64, hashlib, json, os, pty, random, socket, socketserver, threading, time, tty
+from http.server import BaseHTTPRequestHandler
 from urllib.parse import parse_qs
 
 a = argparse.ArgumentParser()
@@ -36,7 +36,8 @@ servers = {}
 
 def serve(ip):
     if ip and ip not in servers:
-        s = ThreadingHTTPServer((ip, 80), Http)
+        socketserver.ThreadingTCPServer.allow_reuse_address = True  # no name lookup, unlike HTTPServer
+        s = socketserver.ThreadingTCPServer((ip, 80), Http)
         servers[ip] = s
         threading.Thread(target=s.serve_forever, daemon=True).start()
 

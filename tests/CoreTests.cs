@@ -12,14 +12,14 @@ public class CoreTests {
   Assert.Equal("x\"é\n",Json.V(d,"a"));Assert.Equal("-12",Json.V(d,"n"));Assert.Equal(-12,Json.I(d,"n"));Assert.Equal("1.5",Json.V(d,"f"));
   Assert.True(Json.B(d,"t"));Assert.False(Json.B(d,"a"));Assert.Equal("",Json.V(d,"z"));Assert.Equal("",Json.V(d,"missing"));Assert.Equal(0,Json.I(d,"missing"));
   Assert.Equal("{\"k\":[1,\"2\"]}",Json.V(d,"o"));
-  Assert.Equal("{\"id\":7,\"result\":{\"code\":200,\"data\":\"{\\\"ok\\\":true}\"}}",Json.Text(new{id=7,result=new ApiReply(200,"{\"ok\":true}")}));
+  Assert.Equal("{\"id\":7,\"result\":{\"code\":200,\"data\":{\"ok\":true}}}",Json.Text(new{id=7,result=new ApiReply(200,"{\"ok\":true}")}));
   Assert.Equal("{\"s\":\"a\\\"\\\\\\u0001\",\"l\":[true,null,2.5]}",Json.Text(new Dictionary<string,object>{{"s","a\"\\\u0001"},{"l",new object[]{true,null,2.5}}}));
   foreach(var bad in new[]{"","[1]","{\"a\":1","{\"a\" 1}","{\"a\":1} x","{\"a\":tru}"})Assert.Throws<InvalidDataException>(()=>Json.Parse(bad));
  }
  [Fact]
- public void ApiReplyKeepsItsParsedBody(){
-  var r=new ApiReply(200,"{\"scanning\":false}");r.Dict()["mac"]="AA";Assert.Equal("AA",Json.V(r.Dict(),"mac"));
-  Assert.Empty(new ApiReply(500,"<html>").Dict());
+ public void ApiReplyDataIsTheParsedBodyThatDictChanges(){
+  var r=new ApiReply(200,"{\"scanning\":false}");r.Dict()["mac"]="AA";Assert.Equal("{\"scanning\":false,\"mac\":\"AA\"}",Json.Text(r.data));
+  Assert.Empty(new ApiReply(500,"<html>").Dict());Assert.Equal("<html>",new ApiReply(500,"<html>").data);
  }
  [Fact]
  public void WifiProfilesReadsSwitchesAndAddsTheBoardAccessPoint(){

@@ -17,7 +17,7 @@ sealed class Stands:IDisposable {
  static string Find(string d){while(!Directory.Exists(Path.Combine(d,"stubs")))d=Path.GetDirectoryName(d.TrimEnd('/'));return d;}
  public Stands(string conexion="{\"apHost\":\"127.0.0.2\"}",string current="Taller"){
   if(Directory.Exists(Data))Directory.Delete(Data,true);Directory.CreateDirectory(Data);File.WriteAllText(Path.Combine(Data,"conexion.json"),conexion);
-  File.WriteAllText(Environment.GetEnvironmentVariable("NETSH_STATE"),"{\"profiles\":{\"Taller\":{\"ssid\":\"Taller\",\"key\":\"clave-taller\"}},\"current\":\""+current+"\"}");
+  File.WriteAllText(Environment.GetEnvironmentVariable("NETSH_STATE"),"{\"profiles\":{\"Taller\":{\"ssid\":\"Taller\",\"key\":\"clave-taller\"},\"ZALSARO-X4\":{\"ssid\":\"ZALSARO-X4\",\"key\":\"\"}},\"current\":\""+current+"\"}");
  }
  public Stands Board(string args){return Start("stubs/board.py "+args,"ready");}
  public Stands Updates(string folder){return Start("-m http.server 8431 --bind 127.0.0.1 --directory "+folder,"Serving");}
