@@ -4,12 +4,14 @@
  * PulseForm uses. It runs Debian's headless Chromium and drives one page over the DevTools
  * protocol: mapped-host requests are answered from the folder, top-level loads raise
  * NavigationStarting, window.chrome.webview carries the messages, and the viewport follows the
- * control's size. Events reach the form on the UI thread.
+ * control's size. The control shows the page's screencast frames and passes mouse and keys on.
+ * Events reach the form on the UI thread.
  */
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Net.WebSockets;
@@ -37,7 +39,7 @@ namespace Microsoft.Web.WebView2.Core {
   readonly Process browser;readonly ClientWebSocket socket=new ClientWebSocket();readonly SynchronizationContext ui;
   readonly ConcurrentDictionary<int,TaskCompletionSource<Dictionary<string,object>>> calls=new ConcurrentDictionary<int,TaskCompletionSource<Dictionary<string,object>>>();
   readonly SemaphoreSlim sending=new SemaphoreSlim(1);readonly Dictionary<string,string> maps=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);int seq;
-  public CoreWebView2Settings Settings{get;}=new CoreWebView2Settings();
+  public CoreWebView2Settings Settings{get;}=new CoreWebView2Settings();internal event Action<Image> Frame;
   public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
   public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
   public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
@@ -55,7 +57,7 @@ namespace Microsoft.Web.WebView2.Core {
    await c.Call("Runtime.enable",new{});await c.Call("Page.enable",new{});
    await c.Call("Page.addScriptToEvaluateOnNewDocument",new{source=Bridge});
    await c.Call("Fetch.enable",new{patterns=new[]{new{urlPattern="*"}}});
-   await c.Resize(width,height);return c;
+   await c.Resize(width,height);await c.Call("Page.startScreencast",new{format="png"});return c;
   }
   internal Task Resize(int width,int height){return Call("Emulation.setDeviceMetricsOverride",new{width=Math.Max(width,1),height=Math.Max(height,1),deviceScaleFactor=1,mobile=false});}
   async Task<Dictionary<string,object>> Call(string method,object args){
@@ -80,6 +82,7 @@ namespace Microsoft.Web.WebView2.Core {
      else OnUi(()=>NewWindowRequested?.Invoke(this,new CoreWebView2NewWindowRequestedEventArgs{Uri=payload}));break;
     case "Page.loadEventFired":OnUi(()=>NavigationCompleted?.Invoke(this,new CoreWebView2NavigationCompletedEventArgs{IsSuccess=true}));break;
     case "Fetch.requestPaused":Paused(p);break;
+    case "Page.screencastFrame":var _=Call("Page.screencastFrameAck",new{sessionId=Json.I(p,"sessionId")});var png=Convert.FromBase64String(Json.V(p,"data"));OnUi(()=>Frame?.Invoke(Image.FromStream(new MemoryStream(png))));break;
    }
   }
   void Paused(Dictionary<string,object> p){
@@ -92,6 +95,7 @@ namespace Microsoft.Web.WebView2.Core {
    if(Json.V(p,"resourceType")!="Document"){serve();return;}
    OnUi(()=>{var e=new CoreWebView2NavigationStartingEventArgs{Uri=url};NavigationStarting?.Invoke(this,e);if(e.Cancel){var _=Call("Fetch.failRequest",new{requestId=id,errorReason="Aborted"});}else serve();});
   }
+  internal void Input(string method,object args){var _=Call(method,args);}
   public void SetVirtualHostNameToFolderMapping(string host,string folder,CoreWebView2HostResourceAccessKind kind){maps[host]=folder;}
   public void Navigate(string uri){var _=Call("Page.navigate",new{url=uri});}
   public void PostWebMessageAsJson(string json){var _=Call("Runtime.evaluate",new{expression="chrome.webview._fire("+json+")"});}
@@ -109,7 +113,14 @@ namespace Microsoft.Web.WebView2.Core {
 namespace Microsoft.Web.WebView2.WinForms {
  public class WebView2:Control {
   public CoreWebView2 CoreWebView2{get;private set;}
-  public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment){if(CoreWebView2==null)CoreWebView2=await CoreWebView2.StartAsync(environment,Width,Height);}
+  public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment){if(CoreWebView2==null){CoreWebView2=await CoreWebView2.StartAsync(environment,Width,Height);CoreWebView2.Frame+=i=>{var old=BackgroundImage;BackgroundImage=i;old?.Dispose();};}}
+  void Mouse(string type,MouseEventArgs e,int clicks){CoreWebView2?.Input("Input.dispatchMouseEvent",new{type,x=e.X,y=e.Y,button="left",clickCount=clicks,deltaX=0,deltaY=-e.Delta});}
+  protected override void OnMouseDown(MouseEventArgs e){Focus();Mouse("mousePressed",e,1);}
+  protected override void OnMouseUp(MouseEventArgs e){Mouse("mouseReleased",e,1);}
+  protected override void OnMouseWheel(MouseEventArgs e){Mouse("mouseWheel",e,0);}
+  protected override void OnKeyPress(KeyPressEventArgs e){if(!char.IsControl(e.KeyChar))CoreWebView2?.Input("Input.insertText",new{text=e.KeyChar.ToString()});}
+  protected override void OnKeyDown(KeyEventArgs e){var key=e.KeyCode==Keys.Back?"Backspace":e.KeyCode==Keys.Enter?"Enter":e.KeyCode==Keys.Tab?"Tab":e.KeyCode==Keys.Escape?"Escape":null;if(key!=null)foreach(var t in new[]{"rawKeyDown","keyUp"})CoreWebView2?.Input("Input.dispatchKeyEvent",new{type=t,key,code=key,windowsVirtualKeyCode=(int)e.KeyCode});}
+  protected override bool IsInputKey(Keys k){return k==Keys.Tab||base.IsInputKey(k);}
   protected override void OnSizeChanged(EventArgs e){base.OnSizeChanged(e);if(CoreWebView2!=null){var _=CoreWebView2.Resize(Width,Height);}}
   protected override void Dispose(bool disposing){if(disposing)CoreWebView2?.Dispose();CoreWebView2=null;base.Dispose(disposing);}
  }
