@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Xml.Linq;
 
@@ -36,7 +35,7 @@ public static class OnlineUpdates {
   var folder=Path.Combine(Cache,"firmware");var path=Download(m,folder);
   File.WriteAllText(Path.Combine(folder,"manifest.json"),Json.Text(m));return path;
  }
- static Version Running{get{return Assembly.GetEntryAssembly()?.GetName().Version??typeof(OnlineUpdates).Assembly.GetName().Version;}}
+ static Version Running{get{return typeof(OnlineUpdates).Assembly.GetName().Version;}}
  public static object AppInfo(){var m=Object(Fetch(),"app");var latest=Json.V(m,"version");return new{current=Running.ToString(3),latest,available=latest.Length>0&&new Version(latest)>Running};}
  /// <summary>
  /// The verified installer of a newer version, or "" when the running one is current.
