@@ -63,8 +63,8 @@ namespace Microsoft.Web.WebView2.Core {
   async Task<Dictionary<string,object>> Call(string method,object args){
    int id=Interlocked.Increment(ref seq);var done=new TaskCompletionSource<Dictionary<string,object>>(TaskCreationOptions.RunContinuationsAsynchronously);calls[id]=done;
    var bytes=Encoding.UTF8.GetBytes(Json.Text(new{id,method,@params=args}));
-   await sending.WaitAsync();try{await socket.SendAsync(new ArraySegment<byte>(bytes),WebSocketMessageType.Text,true,CancellationToken.None);}finally{sending.Release();}
-   var r=await done.Task;if(r.ContainsKey("error"))throw new IOException(method+": "+Json.V(r,"error"));return OnlineUpdates.Object(r,"result");
+   await sending.WaitAsync().ConfigureAwait(false);try{await socket.SendAsync(new ArraySegment<byte>(bytes),WebSocketMessageType.Text,true,CancellationToken.None).ConfigureAwait(false);}finally{sending.Release();}
+   var r=await done.Task.ConfigureAwait(false);if(r.ContainsKey("error"))throw new IOException(method+": "+Json.V(r,"error"));return OnlineUpdates.Object(r,"result");
   }
   async void Receive(){
    var buf=new byte[1<<16];var msg=new MemoryStream();
@@ -107,7 +107,7 @@ namespace Microsoft.Web.WebView2.Core {
    var r=await Call("Page.captureScreenshot",new{format=format==CoreWebView2CapturePreviewImageFormat.Png?"png":"jpeg"});
    var b=Convert.FromBase64String(Json.V(r,"data"));await stream.WriteAsync(b,0,b.Length);
   }
-  public void Dispose(){try{socket.Abort();}catch{}try{if(!browser.HasExited)browser.Kill();}catch{}}
+  public void Dispose(){try{Call("Browser.close",new{}).Wait(2000);}catch{}try{socket.Abort();}catch{}try{if(!browser.WaitForExit(3000))browser.Kill();}catch{}}
  }
 }
 namespace Microsoft.Web.WebView2.WinForms {
