@@ -15,7 +15,7 @@ public static class OnlineUpdates {
  public static readonly string Cache=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ZALSARO","PulsadorX4","actualizaciones");
  // Read from the config file itself: under Mono, once System.Web is loaded (HttpUtility in
  // Controller.Request), ConfigurationManager reads web.config instead.
- static string Address{get{return XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Descendants("add").Where(e=>(string)e.Attribute("key")=="updates").Select(e=>(string)e.Attribute("value")).FirstOrDefault()??"";}}
+ static readonly string Address=XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Descendants("add").Where(e=>(string)e.Attribute("key")=="updates").Select(e=>(string)e.Attribute("value")).FirstOrDefault()??"";
  static byte[] Get(string url){try{using(var w=new WebClient()){w.Proxy=null;return w.DownloadData(url);}}catch(WebException){throw new IOException("No se pudo consultar el servidor de actualizaciones.");}}
  public static Dictionary<string,object> Fetch(){return Json.Parse(System.Text.Encoding.UTF8.GetString(Get(Address)));}
  public static Dictionary<string,object> Object(Dictionary<string,object> d,string key){object o;return d.TryGetValue(key,out o)&&o is Dictionary<string,object> m?m:new Dictionary<string,object>();}

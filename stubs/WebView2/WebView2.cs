@@ -36,6 +36,7 @@ namespace Microsoft.Web.WebView2.Core {
  public sealed class CoreWebView2WebMessageReceivedEventArgs:EventArgs { public string WebMessageAsJson{get;internal set;} }
  public sealed class CoreWebView2:IDisposable {
   const string Bridge="(()=>{const l=[];window.chrome=window.chrome||{};chrome.webview={postMessage:m=>__wvPost(JSON.stringify(m)),addEventListener:(t,f)=>{if(t==='message')l.push(f)},removeEventListener:(t,f)=>{const i=l.indexOf(f);if(i>=0)l.splice(i,1)},_fire:d=>l.forEach(f=>f({data:d}))};window.open=u=>{__wvOpen(String(u||''));return null};})()";
+  static readonly Dictionary<string,string> Types=new Dictionary<string,string>{{".html","text/html"},{".js","text/javascript"},{".css","text/css"},{".svg","image/svg+xml"},{".png","image/png"},{".json","application/json"}};
   readonly Process browser;readonly ClientWebSocket socket=new ClientWebSocket();readonly SynchronizationContext ui;
   readonly ConcurrentDictionary<int,TaskCompletionSource<Dictionary<string,object>>> calls=new ConcurrentDictionary<int,TaskCompletionSource<Dictionary<string,object>>>();
   readonly SemaphoreSlim sending=new SemaphoreSlim(1);readonly Dictionary<string,string> maps=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);int seq;
@@ -90,7 +91,7 @@ namespace Microsoft.Web.WebView2.Core {
    Action serve=()=>{var u=new Uri(url);string folder;
     if(u.Scheme!="https"||!maps.TryGetValue(u.Host,out folder)){var _=Call("Fetch.continueRequest",new{requestId=id});return;}
     var file=Path.Combine(folder,Uri.UnescapeDataString(u.AbsolutePath).TrimStart('/'));var ok=File.Exists(file);
-    var type=new Dictionary<string,string>{{".html","text/html"},{".js","text/javascript"},{".css","text/css"},{".svg","image/svg+xml"},{".png","image/png"},{".json","application/json"}};string mime;type.TryGetValue(Path.GetExtension(file),out mime);
+    string mime;Types.TryGetValue(Path.GetExtension(file),out mime);
     var __=Call("Fetch.fulfillRequest",new{requestId=id,responseCode=ok?200:404,responseHeaders=new[]{new{name="Content-Type",value=mime??"application/octet-stream"}},body=Convert.ToBase64String(ok?File.ReadAllBytes(file):new byte[0])});};
    if(Json.V(p,"resourceType")!="Document"){serve();return;}
    OnUi(()=>{var e=new CoreWebView2NavigationStartingEventArgs{Uri=url};NavigationStarting?.Invoke(this,e);if(e.Cancel){var _=Call("Fetch.failRequest",new{requestId=id,errorReason="Aborted"});}else serve();});
