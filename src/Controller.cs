@@ -136,8 +136,8 @@ namespace AldaVex {
       return firmware;
     }
   }
-  void EnsureNetworkConfig(bool select=false){
-    if(Busy)throw new IOException("Detén la prueba antes de configurar la red.");
+  void EnsureNetworkConfig(bool select=false,bool insideUpdate=false){
+    if(starting||mayRun||Json.B(State,"running")||(Updating&&!insideUpdate))throw new IOException("Detén la prueba antes de configurar la red.");
     if(FindUsb()){
       try{
         var r=Usb("GET","/api/status","",1700);var s=r.Dict();
@@ -220,7 +220,7 @@ namespace AldaVex {
         if(profile.Ssid=="ZALSARO-X4"&&OriginalProfile.Length>0)profile=WifiProfiles.Read(OriginalProfile,true);
         if(profile.Ssid.Length>0&&profile.Ssid!="ZALSARO-X4"&&profile.Password.Length>0){
           OriginalProfile=profile.Name;store["homeProfile"]=profile.Name;
-          SaveNetwork(profile.Ssid,profile.Password);
+          SaveNetwork(profile.Ssid,profile.Password,insideUpdate);
           if(WifiProfiles.Current(false).Ssid=="ZALSARO-X4")WifiProfiles.Restore(profile.Name);
           for(int i=0;i<32;i++){
             Thread.Sleep(350);
@@ -241,7 +241,7 @@ namespace AldaVex {
     var restored=WifiProfiles.Current(true);
     Direct();
     if(restored.Ssid.Length>0&&restored.Ssid!="ZALSARO-X4"&&restored.Password.Length>0&&!Json.B(State,"running")){
-      SaveNetwork(restored.Ssid,restored.Password);
+      SaveNetwork(restored.Ssid,restored.Password,insideUpdate);
       Lan(true);
       return ConnectedResult("red");
     }
@@ -250,7 +250,7 @@ namespace AldaVex {
   public object Direct(){configurationMac="";return DirectTo("");}
   object DirectTo(string expected){
     var current=WifiProfiles.Current(false);
-    if(current.Ssid!="ZALSARO-X4"){OriginalProfile=current.Name;store["homeProfile"]=current.Name;store["homeSsid"]=current.Ssid;Save();}
+    if(current.Ssid.Length>0&&current.Ssid!="ZALSARO-X4"){OriginalProfile=current.Name;store["homeProfile"]=current.Name;store["homeSsid"]=current.Ssid;Save();}
     if(Probe(Ap,expected))return new{connected=true};
     WifiProfiles.Direct();
     for(int i=0;i<24;i++){Thread.Sleep(400);if(Probe(Ap,expected))return new{connected=true};}
@@ -279,10 +279,10 @@ namespace AldaVex {
       throw new IOException("No terminó la búsqueda. Puedes usar tu red actual o pulsar Actualizar.");
     }
   }
-  public object SaveNetwork(string ssid,string password){
+  public object SaveNetwork(string ssid,string password,bool insideUpdate=false){
     lock(networkGate){
       if(ssid.Length==0)throw new IOException("Selecciona la red que vas a usar.");
-      EnsureNetworkConfig();
+      EnsureNetworkConfig(false,insideUpdate);
       // If the board already has this network, do not create an AP→station handoff at all.
       var current=Config("GET","/api/network","").Dict();
       if(Json.B(current,"connected")&&Json.V(current,"ssid")==ssid){store["homeSsid"]=ssid;Save();return new{ok=true,alreadyConnected=true};}

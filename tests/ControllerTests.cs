@@ -89,6 +89,10 @@ public class ControllerTests {
    c.Auto();var r=Stands.D(c.Update(""));Assert.Equal("Módulo actualizado y verificado.",Json.V(r,"message"));
    Assert.Equal("3.7.5-X4",Json.V(Stands.Status("127.0.0.2"),"version"));Assert.Equal(Json.V(r,"pin"),Json.V(Stands.D(c.CurrentNetwork()),"updatePin"));
   }
+  // Not connected: the update first joins the board to the PC's Wi-Fi through USB.
+  using(new Stands().Board("--usb 0").Updates("stubs/updates"))using(var c=new Controller()){
+   Assert.Equal("Módulo actualizado y verificado.",Json.V(Stands.D(c.Update("")),"message"));Assert.Equal("3.7.5-X4",Json.V(Stands.Status("127.0.0.3"),"version"));
+  }
  }
  [Fact]
  public void ProvisionLegacyCurrentSendsThePcWifiOverUsb(){
