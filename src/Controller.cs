@@ -1,27 +1,15 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.IO;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
-using System.Runtime.Versioning;
 using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
-using System.Web.UI;
-using System.Web.UI.WebControls;
-using System.Windows.Forms;
-using System.Xml.Serialization;
-using System.IO.Compression;
 using System.IO.Ports;
 namespace AldaVex {
  public sealed class Controller:IDisposable {
@@ -38,12 +26,12 @@ namespace AldaVex {
   public Dictionary<string,object> State=new Dictionary<string,object>();
   string ownToken="";long ownRun=-1,ownBoot=-1;
   volatile bool starting,mayRun,stopping;
-  int beatBusy;System.Threading.Timer beat;
+  int beatBusy;Timer beat;
   public Controller(){
     Directory.CreateDirectory(data);
     try{store=Json.Parse(File.ReadAllText(Path.Combine(data,"conexion.json")));PreferredMac=Json.V(store,"lastMac");OriginalProfile=Json.V(store,"homeProfile");Host=Json.V(store,"host");if(Json.V(store,"apHost").Length>0)Ap=Json.V(store,"apHost");}catch{}
     if(Host.Length==0)Host=Ap;
-    beat=new System.Threading.Timer(Beat,null,200,300);
+    beat=new Timer(Beat,null,200,300);
   }
   void Save(){store["host"]=Host;File.WriteAllText(Path.Combine(data,"conexion.json"),Json.Text(store),new UTF8Encoding(false));}
   public static string Derive(string mac,string pin){using(SHA256 sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes("ZALSARO-X4-WIFI-UPDATE-v1|"+mac.ToUpperInvariant()+"|"+pin))).Replace("-","").ToLowerInvariant().Substring(0,32);}
@@ -54,14 +42,14 @@ namespace AldaVex {
   string SavedPin(string mac){return Json.V(Keys(),mac.ToUpperInvariant());}
   public ApiReply Http(string method,string path,string body){return At(Host,method,path,body);}
   ApiReply At(string host,string method,string path,string body){HttpWebRequest q=(HttpWebRequest)WebRequest.Create("http://"+host+path);q.Proxy=null;q.Method=method;q.KeepAlive=false;q.Timeout=path.StartsWith("/api/network")?4500:1100;q.ReadWriteTimeout=q.Timeout;try{if(method=="POST"){byte[] b=Encoding.UTF8.GetBytes(body);q.ContentType="application/x-www-form-urlencoded";q.ContentLength=b.Length;using(Stream s=q.GetRequestStream())s.Write(b,0,b.Length);}using(HttpWebResponse a=(HttpWebResponse)q.GetResponse())using(StreamReader r=new StreamReader(a.GetResponseStream(),Encoding.UTF8))return new ApiReply((int)a.StatusCode,r.ReadToEnd());}catch(WebException e){if(e.Response!=null)using(HttpWebResponse ex=(HttpWebResponse)e.Response)using(StreamReader r=new StreamReader(ex.GetResponseStream(),Encoding.UTF8))return new ApiReply((int)ex.StatusCode,r.ReadToEnd());throw new IOException("No hay respuesta de la placa. Puedes volver al menú y reconectar.");}}
-  public static bool Valid(Dictionary<string,object> s){return Json.I(s,"channels")==4&&Json.B(s,"sequential")&&System.Text.RegularExpressions.Regex.IsMatch(Json.V(s,"version"),@"^3[.]7[.]([4-9]|[1-9][0-9]+)-X4$");}
+  public static bool Valid(Dictionary<string,object> s){return Json.I(s,"channels")==4&&Json.B(s,"sequential")&&Regex.IsMatch(Json.V(s,"version"),@"^3[.]7[.]([4-9]|[1-9][0-9]+)-X4$");}
   bool Probe(string host,string expected=""){try{ApiReply r=At(host,"GET","/api/status","");if(r.code!=200||!Valid(r.Dict())||expected.Length>0&&!Json.V(r.Dict(),"mac").Equals(expected,StringComparison.OrdinalIgnoreCase))return false;PreferredMac=Json.V(r.Dict(),"mac");store["lastMac"]=PreferredMac;Host=host;Observe(r.Dict());Save();return true;}catch{return false;}}
   void Observe(Dictionary<string,object> s){lock(stateGate){State=s;Connected=true;long r,b;long.TryParse(Json.V(s,"runId"),out r);long.TryParse(Json.V(s,"bootId"),out b);if(!starting&&!Json.B(s,"running")){if(ownRun<0||b!=ownBoot||r>=ownRun){ownToken="";ownRun=-1;mayRun=false;stopping=false;}}}}
   void Beat(object unused){if(Interlocked.Exchange(ref beatBusy,1)!=0)return;try{if(Updating)return;if(mayRun&&(!Foreground||(DateTime.UtcNow-Alive).TotalMilliseconds>1600))stopping=true;if(stopping){TryStop();return;}if(ownToken.Length>0&&mayRun){try{Http("POST","/api/heartbeat","token="+ownToken);}catch{Connected=false;}}}finally{Interlocked.Exchange(ref beatBusy,0);}}
   public bool BeginAppUpdate(){lock(stateGate){if(Busy)return false;Updating=true;return true;}}
   public void EndAppUpdate(){Updating=false;}
   public bool Busy{get{return starting||mayRun||Updating||Json.B(State,"running");}}
-  public void Stop(){stopping=true;Task.Run(new Action(TryStop));}
+  public void Stop(){stopping=true;Task.Run(TryStop);}
   void TryStop(){try{if(!mayRun&&!starting&&!Json.B(State,"running")){stopping=false;return;}Http("POST","/api/stop","token="+ownToken);var r=Http("GET","/api/status","");if(r.code==200)Observe(r.Dict());}catch{Connected=false;}}
   public ApiReply Request(string method,string path,string body){
     if(path!="/api/status"&&path!="/api/preview"&&path!="/api/start"&&path!="/api/stop"&&path!="/api/rpm"&&path!="/api/accelerate"&&path!="/api/channels")throw new IOException("Solicitud no permitida.");
@@ -306,7 +294,7 @@ namespace AldaVex {
     if(Json.B(st,"running"))throw new IOException("Detén la prueba antes de preparar la actualización.");
     string mac=Json.V(st,"mac");
     if(SavedPin(mac).Length==6)return;
-    string pin;using(System.Security.Cryptography.RandomNumberGenerator r=System.Security.Cryptography.RandomNumberGenerator.Create()){byte[] b=new byte[4];r.GetBytes(b);pin=(BitConverter.ToUInt32(b,0)%900000+100000).ToString();}
+    string pin;using(RandomNumberGenerator r=RandomNumberGenerator.Create()){byte[] b=new byte[4];r.GetBytes(b);pin=(BitConverter.ToUInt32(b,0)%900000+100000).ToString();}
     var res=Usb("POST","/api/update/key","key="+Derive(mac,pin),1700);
     if(res.code!=200)throw new IOException("La placa no confirmó la vinculación de actualización.");
     SaveKey(mac,pin);
@@ -358,7 +346,7 @@ namespace AldaVex {
     if(pin.Length==0)pin=SavedPin(mac);
     if(pin.Length!=6){
       if(!FindUsb())throw new IOException("Conecta una vez el puente USB para preparar la clave de actualización.");
-      using(var r=System.Security.Cryptography.RandomNumberGenerator.Create()){var b=new byte[4];r.GetBytes(b);pin=(BitConverter.ToUInt32(b,0)%900000+100000).ToString();}
+      using(var r=RandomNumberGenerator.Create()){var b=new byte[4];r.GetBytes(b);pin=(BitConverter.ToUInt32(b,0)%900000+100000).ToString();}
       if(!Json.V(Usb("GET","/api/status","",1700).Dict(),"mac").Equals(mac,StringComparison.OrdinalIgnoreCase))throw new IOException("El puente USB y el Wi-Fi apuntan a placas distintas.");
       var key=Usb("POST","/api/update/key","key="+Derive(mac,pin),1700);
       if(key.code!=200)throw new IOException("No se pudo preparar la actualización.");SaveKey(mac,pin);
