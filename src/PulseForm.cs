@@ -108,27 +108,27 @@ public sealed class PulseForm:Form {
   // reports widths, so overflow shows as bodyWidth greater than screenWidth.
   string probe="(()=>{let t=ZalsaroTest;if(t.MODES.length!==5||t.WASH.length!==5||t.COUNTS.length!==9)throw Error('Modos');for(let i=0;i<5;i++){t.selectMode(i);let f=t.form();if(i===2&&f.steps.split(';').some(s=>+s.split(',')[0]<5))throw Error('Lavado');}t.selectMode(3);openPulses();return {modes:t.MODES.length,bodyWidth:document.body.scrollWidth,screenWidth:innerWidth,dialog:document.getElementById('pulseDialog').open};})()";
   var probeText=await web.CoreWebView2.ExecuteScriptAsync(probe);
-  var test=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"pruebas");Directory.CreateDirectory(test);
-  File.WriteAllText(Path.Combine(test,"ui-windows.json"),probeText);
-  using(var image=File.Create(Path.Combine(test,"windows.png")))await web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,image);
+  var folder=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"pruebas");Directory.CreateDirectory(folder);
+  File.WriteAllText(Path.Combine(folder,"ui-windows.json"),probeText);
+  using(var image=File.Create(Path.Combine(folder,"windows.png")))await web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,image);
   // A 390-pixel-wide client area is used for the narrow-viewport checks. The later resize to 1180
   // wide captures the wide selector layout.
   ClientSize=new Size(390,820);await Task.Delay(300);
   string viewportText=await web.CoreWebView2.ExecuteScriptAsync("JSON.stringify({body:document.body.scrollWidth,viewport:innerWidth,dialog:document.getElementById('pulseDialog').getBoundingClientRect().width})");
-  File.WriteAllText(Path.Combine(test,"ui-android-viewport.json"),viewportText);
-  using(var image=File.Create(Path.Combine(test,"android-viewport.png")))await web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,image);
+  File.WriteAllText(Path.Combine(folder,"ui-android-viewport.json"),viewportText);
+  using(var image=File.Create(Path.Combine(folder,"android-viewport.png")))await web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,image);
   await web.CoreWebView2.ExecuteScriptAsync("closeDialog('pulseDialog');selectMode(0);selectedMask=5;paint();");
   await Task.Delay(200);
   string selectorLayout=await web.CoreWebView2.ExecuteScriptAsync("JSON.stringify({selected:selectedMask,count:selectedCount(),body:document.body.scrollWidth,viewport:innerWidth,buttons:[0,1,2,3].map(i=>{let b=document.getElementById('channel'+i),r=b.getBoundingClientRect();return {on:b.getAttribute('aria-pressed'),width:r.width,right:r.right};})})");
-  File.WriteAllText(Path.Combine(test,"selector-layout.json"),selectorLayout);
-  using(var image=File.Create(Path.Combine(test,"selector-android.png")))await web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,image);
-  ClientSize=new Size(1180,850);await Task.Delay(200);using(var image=File.Create(Path.Combine(test,"selector-windows.png")))await web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,image);
+  File.WriteAllText(Path.Combine(folder,"selector-layout.json"),selectorLayout);
+  using(var image=File.Create(Path.Combine(folder,"selector-android.png")))await web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,image);
+  ClientSize=new Size(1180,850);await Task.Delay(200);using(var image=File.Create(Path.Combine(folder,"selector-windows.png")))await web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,image);
   // Returns to the narrow size, then reports where the connect and update buttons sit relative to
   // the viewport height.
   ClientSize=new Size(390,820);await web.CoreWebView2.ExecuteScriptAsync("home();openConnection();");await Task.Delay(250);
   string connectionLayout=await web.CoreWebView2.ExecuteScriptAsync("JSON.stringify({body:document.body.scrollWidth,viewport:innerWidth,dialog:document.getElementById('connectDialog').getBoundingClientRect().width,connect:document.getElementById('smartConnectButton').getBoundingClientRect().y,update:document.getElementById('updateButton').getBoundingClientRect().y,height:innerHeight})");
-  File.WriteAllText(Path.Combine(test,"conexion-layout.json"),connectionLayout);
-  using(var image=File.Create(Path.Combine(test,"conexion-sencilla.png")))await web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,image);
+  File.WriteAllText(Path.Combine(folder,"conexion-layout.json"),connectionLayout);
+  using(var image=File.Create(Path.Combine(folder,"conexion-sencilla.png")))await web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,image);
   // The form closes after the last capture.
   Close();
  }

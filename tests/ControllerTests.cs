@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AldaVex.Tests {
 /// <summary>
-/// One test per Controller job, called as PulseForm.Dispatch calls it, against the board stand-in.
+/// One test per Controller operation, called as PulseForm.Dispatch calls it, against the board stand-in.
 /// </summary>
 public class ControllerTests {
  const string Ap="--ap 127.0.0.2 --lan 127.0.0.3",Mac2="24:6F:28:00:00:02";
